@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Linq;
+
+using System.Security.Cryptography;
+using Nal.Sms;
+using Nal.GpsReport;
+using Nal.RemoteUpdate;
+
+namespace MessageTranslator.Console
+{
+    public enum ReturnCode
+    {
+        Success = 0,
+        InvalidInputText        = 1,
+        IsMultipartSms          = 2,
+        NonReport               = 3,
+        DecryptionKeyInvalid    = 4,
+        DecryptionFailed        = 5,
+        InputFileNotFound       = 6,
+        InputFileNameInvalid    = 7,
+        InputFileException      = 8,
+        TemplateFileNotFound    = 9,
+        TemplateFileNameInvalid = 10,
+        TemplateFileException   = 11,
+        OutputFileNotFound      = 12,
+        OutputFileNameInvalid   = 13,
+        OutputFileException     = 14,
+        MultipartSmsWriteException = 15,
+        MultipartSmsReadException = 16
+    }
+
+    class Program
+    {
+        private static byte[] Decrypt(byte[] bytes, byte[] key, PaddingMode paddingMode)
+        {
+            if (bytes == null || ((bytes.Length & 0xF) != 0)) 
+                return null;
+            using (AesCryptoServiceProvider rijndaelManaged = new AesCryptoServiceProvider())
+            {
+                rijndaelManaged.Mode = CipherMode.ECB;
+                rijndaelManaged.Padding = paddingMode;
+                using (MemoryStream memoryStream = new MemoryStream())
+                {
+                    using (ICryptoTransform decryptor = rijndaelManaged.CreateDecryptor(key, new byte[16]))
+                    {
+                        using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Write))
+                        {
+                            cryptoStream.Write(bytes, 0, bytes.Length);
+                            cryptoStream.FlushFinalBlock();
+                            return memoryStream.ToArray();
+                        }
+                    }
+                }
+            }
+        }
+
+        private static int HandleError(ReturnCode code, Exception exception)
+        {
+            System.Console.WriteLine(GetErrorMessage(code, exception == null ? string.Empty : exception.Message));
+            return (int)code;
+        }
+
+        private static string GetErrorMessage(ReturnCode result, string exception)
+        {
+            switch (result)
+            {
+            case ReturnCode.InvalidInputText:
+                return "The input text is in the wrong format.";
+            case ReturnCode.IsMultipartSms:
+                return "The data is part of a multipart SMS message.";
+            case ReturnCode.NonReport:
+                return "The data could not be parsed as a report.";
+            case ReturnCode.DecryptionKeyInvalid:
+                return "The decryption must be 64 hex characters.";
+            case ReturnCode.DecryptionFailed:
+                return "Failed to decrypt. The data length must be a multiple of 16.";
+            case ReturnCode.InputFileNotFound:
+                return "The input file could not be found.";
+            case ReturnCode.InputFileNameInvalid:
+                return "The input file name is invalid.";
+            case ReturnCode.InputFileException:
+                return "Exception while reading the input file: " + exception;
+            case ReturnCode.TemplateFileNotFound:
+                return "The template file could not be found.";
+            case ReturnCode.TemplateFileNameInvalid:
+                return "The template file name is invalid.";
+            case ReturnCode.TemplateFileException:
+                return "Exception while reading the template file: " + exception;
+            case ReturnCode.OutputFileNotFound:
+                return "The output file could not be found.";
+            case ReturnCode.OutputFileNameInvalid:
+                return "The output file name is invalid.";
+            case ReturnCode.OutputFileException:
+                return "Exception while writing the output file: " + exception;
+            case ReturnCode.MultipartSmsWriteException:
+                return "Exception while buffering part of a multipart SMS message: " + exception;
+            case ReturnCode.MultipartSmsReadException:
+                return "Exception while loading part of a multipart SMS message: " + exception;
+            default:
+                return string.Empty;
+            }        
+        }    
+    }
+}
