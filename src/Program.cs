@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Globalization;
+using System.Reflection;
 
 using System.Security.Cryptography;
 using Nal.Sms;
@@ -32,6 +34,57 @@ namespace MessageTranslator.Console
 
     class Program
     {
+        static int Main(string[] args)
+        {
+            ReturnCode step = ReturnCode.InputFileNotFound;
+            try
+            {
+                string text = File.ReadAllText(args.ElementAtOrDefault(0)).Trim();
+                step = ReturnCode.TemplateFileNotFound;
+                string template = File.ReadAllText(args.ElementAtOrDefault(1));
+                SmsMessage sms = SmsMessage.Parse(text);
+                if (sms == null)
+                    return HandleError(ReturnCode.InvalidInputText, null);
+                byte[] data = sms.UserData;
+                if (sms.PartCount > 1)
+                {
+                    string prefix = Path.GetTempPath() + "sms-" + sms.ReferenceNumber + "-";
+                    step = ReturnCode.MultipartSmsWriteException;
+                    File.WriteAllBytes(prefix + sms.PartNumber, data);
+                    step = ReturnCode.MultipartSmsReadException;
+                    string[] parts = Enumerable.Range(1, sms.PartCount).Select(part => prefix + part).ToArray();
+                    if (!parts.All(File.Exists))
+                        return HandleError(ReturnCode.IsMultipartSms, null);
+                    data = parts.SelectMany(File.ReadAllBytes).ToArray();
+                    foreach (string part in parts)
+                        File.Delete(part);
+                }
+                string key = args.ElementAtOrDefault(3);
+                if (key != null)
+                {
+                    if (key.Length != 64 || !key.All(Uri.IsHexDigit))
+                        return HandleError(ReturnCode.DecryptionKeyInvalid, null);
+                    data = Decrypt(data, Convert.FromHexString(key), PaddingMode.Zeros);
+                    if (data == null)
+                        return HandleError(ReturnCode.DecryptionFailed, null);
+                }
+                GpsReport report = GpsReport.Parse(data);
+                if (report == null)
+                    return HandleError(ReturnCode.NonReport, null);
+                foreach (PropertyInfo property in typeof(GpsReport).GetProperties())
+                    template = template.Replace("{" + property.Name + "}", Convert.ToString(property.GetValue(report), CultureInfo.InvariantCulture));
+                step = ReturnCode.OutputFileNotFound;
+                File.WriteAllText(args.ElementAtOrDefault(2), template);
+                return (int)ReturnCode.Success;
+            }
+            catch (Exception exception)
+            {
+                if (step < ReturnCode.MultipartSmsWriteException && !(exception is FileNotFoundException || exception is DirectoryNotFoundException))
+                    step += exception is ArgumentException ? 1 : 2;
+                return HandleError(step, exception);
+            }
+        }
+
         private static byte[] Decrypt(byte[] bytes, byte[] key, PaddingMode paddingMode)
         {
             if (bytes == null || ((bytes.Length & 0xF) != 0)) 
