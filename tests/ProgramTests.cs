@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Security.Cryptography;
 using MessageTranslator.Console;
@@ -28,8 +29,8 @@ public class ProgramTests
     public void DecryptsReport()
     {
         using Aes aes = Aes.Create();
-        byte[] encrypted = aes.EncryptEcb(System.Convert.FromHexString(Report), PaddingMode.Zeros);
-        Assert.Equal(0, Run(System.Convert.ToHexString(encrypted), key: System.Convert.ToHexString(aes.Key)));
+        byte[] encrypted = aes.EncryptEcb(Convert.FromHexString(Report), PaddingMode.Zeros);
+        Assert.Equal(0, Run(Convert.ToHexString(encrypted), key: Convert.ToHexString(aes.Key)));
         Assert.Equal(Expected, File.ReadAllText(folder + "output"));
     }
 
