@@ -5,7 +5,7 @@ using System.Buffers.Binary;
 
 namespace Nal.Sms
 {
-    // Hex user data. A multipart SMS's data starts with the concatenation header (3GPP TS 23.040,
+    // Hex user data. Multipart SMS data starts with the concatenation header (3GPP TS 23.040,
     // element 00): 05 00 03, reference number, part count, part number.
     public class SmsMessage
     {
