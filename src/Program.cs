@@ -89,13 +89,13 @@ namespace MessageTranslator.Console
         {
             if (bytes == null || ((bytes.Length & 0xF) != 0)) 
                 return null;
-            using (AesCryptoServiceProvider rijndaelManaged = new AesCryptoServiceProvider())
+            using (AesCryptoServiceProvider aes = new AesCryptoServiceProvider())
             {
-                rijndaelManaged.Mode = CipherMode.ECB;
-                rijndaelManaged.Padding = paddingMode;
+                aes.Mode = CipherMode.ECB;
+                aes.Padding = paddingMode;
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    using (ICryptoTransform decryptor = rijndaelManaged.CreateDecryptor(key, new byte[16]))
+                    using (ICryptoTransform decryptor = aes.CreateDecryptor(key, new byte[16]))
                     {
                         using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Write))
                         {
